@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
+using Bitmap = Data.Bitmap;
+using IceCamError = Imaging.Model.CameraError;
 
 internal unsafe partial class Module1
 {
@@ -16,376 +18,329 @@ internal unsafe partial class Module1
 
     //+Reference to external methods---------------------------------------------------------
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("kernel32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern void* LocalFree(void* p0);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("msvcrt.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern void delete(void* p0);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("msvcrt.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern void* @new(uint p0);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("msvcrt.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern sbyte* strrchr(sbyte* p0, int p1);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("gdi32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern int DeleteDC(HDC__* p0);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("gdi32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern HBITMAP__* CreateDIBSection(HDC__* p0, tagBITMAPINFO* p1, uint p2, void** p3, void* p4, uint p5);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("gdi32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern int StretchBlt(HDC__* p0, int p1, int p2, int p3, int p4, HDC__* p5, int p6, int p7, int p8, int p9, uint p10);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("gdi32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern int SetBrushOrgEx(HDC__* p0, int p1, int p2, tagPOINT* p3);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("kernel32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern uint GetLastError();
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("gdi32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern int DeleteObject(void* p0);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("gdi32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern void* SelectObject(HDC__* p0, void* p1);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("gdi32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern HDC__* CreateCompatibleDC(HDC__* p0);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("msvcrt.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern void _wassert(char* p0, char* p1, uint p2);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("gdi32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern int SetStretchBltMode(HDC__* p0, int p1);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("kernel32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern void GlobalMemoryStatus(_MEMORYSTATUS* p0);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("msvcrt.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern int _stricmp(sbyte* p0, sbyte* p1);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("user32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern int ScreenToClient(HWND__* p0, tagPOINT* p1);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("user32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern int GetWindowRect(HWND__* p0, tagRECT* p1);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("kernel32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern uint GetCurrentDirectoryA(uint p0, sbyte* p1);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("shell32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern int SHGetPathFromIDListA(_ITEMIDLIST* p0, sbyte* p1);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("shell32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern int SHGetMalloc(IMalloc** p0);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("user32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern HWND__* FindWindowExA(HWND__* p0, HWND__* p1, sbyte* p2, sbyte* p3);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("user32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern int GetClientRect(HWND__* p0, tagRECT* p1);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("user32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern int SendMessageA(HWND__* p0, uint p1, uint p2, int p3);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("shell32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern uint SHGetFileInfoA(sbyte* p0, uint p1, _SHFILEINFOA* p2, uint p3, uint p4);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("msvcrt.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern sbyte* strncpy(sbyte* p0, sbyte* p1, uint p2);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("user32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern int SetWindowLongA(HWND__* p0, int p1, int p2);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("user32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern int GetWindowLongA(HWND__* p0, int p1);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("user32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern HWND__* GetDlgItem(HWND__* p0, int p1);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("msvcrt.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern int _access(sbyte* p0, int p1);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("user32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern int EnableWindow(HWND__* p0, int p1);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("shell32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern _ITEMIDLIST* SHBrowseForFolderA(_browseinfoA* p0);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("user32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern int MoveWindow(HWND__* p0, int p1, int p2, int p3, int p4, int p5);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("kernel32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern int CloseHandle(void* p0);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("kernel32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern int ReadFile(void* p0, void* p1, uint p2, uint* p3, _OVERLAPPED* p4);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("kernel32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern int WriteFile(void* p0, void* p1, uint p2, uint* p3, _OVERLAPPED* p4);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("kernel32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern uint SetFilePointer(void* p0, int p1, int* p2, uint p3);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("kernel32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern uint GetFileSize(void* p0, uint* p1);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("kernel32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern void* CreateFileA(sbyte* p0, uint p1, uint p2, _SECURITY_ATTRIBUTES* p3, uint p4, uint p5, void* p6);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("kernel32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern int DeleteFileA(sbyte* p0);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("msvcrt.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern long _time64(long* p0);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("msvcrt.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern int strncpy_s(sbyte* p0, uint p1, sbyte* p2, uint p3);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("kernel32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern int GetFileTime(void* p0, _FILETIME* p1, _FILETIME* p2, _FILETIME* p3);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("msvcrt.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern int strcat_s(sbyte* p0, uint p1, sbyte* p2);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("msvcrt.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern tm* _localtime64(long* p0);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("user32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern int FillRect(HDC__* p0, tagRECT* p1, HBRUSH__* p2);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("kernel32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
@@ -393,15 +348,13 @@ internal unsafe partial class Module1
     public static extern int FindNextFileA(void* p0, _WIN32_FIND_DATAA* p1);
 
     [System.Runtime.InteropServices.DllImport("olE32.DLL",
-                                              EntryPoint = "",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern void* CoTaskMemAlloc(uint p0);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("kernel32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
@@ -409,183 +362,160 @@ internal unsafe partial class Module1
     public static extern int WritePrivateProfileStringA(sbyte* p0, sbyte* p1, sbyte* p2, sbyte* p3);
 
     [System.Runtime.InteropServices.DllImport("olE32.DLL",
-                                              EntryPoint = "",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern void CoTaskMemFree(void* p0);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("kernel32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern int FindClose(void* p0);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("kernel32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern int SetFileAttributesA(sbyte* p0, uint p1);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("msvcrt.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern sbyte* _strdup(sbyte* p0);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("kernel32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern void* FindFirstFileA(sbyte* p0, _WIN32_FIND_DATAA* p1);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("kernel32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern int SetCurrentDirectoryA(sbyte* p0);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("kernel32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern int CreateDirectoryA(sbyte* p0, _SECURITY_ATTRIBUTES* p1);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("kernel32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern uint GetFileAttributesA(sbyte* p0);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("msvcrt.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern int strtol(sbyte* p0, sbyte** p1, int p2);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("kernel32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern uint GetTickCount();
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("user32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern HBRUSH__* GetSysColorBrush(int p0);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("kernel32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern int CompareFileTime(_FILETIME* p0, _FILETIME* p1);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("msvcrt.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.Cdecl)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern void free(void* p0);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("kernel32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern uint GetFullPathNameA(sbyte* p0, uint p1, sbyte* p2, sbyte** p3);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("kernel32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern HINSTANCE__* GetModuleHandleA(sbyte* p0);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("kernel32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern void* LockResource(void* p0);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("kernel32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern uint SizeofResource(HINSTANCE__* p0, HRSRC__* p1);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("kernel32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern void* LoadResource(HINSTANCE__* p0, HRSRC__* p1);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("kernel32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern HRSRC__* FindResourceA(HINSTANCE__* p0, sbyte* p1, sbyte* p2);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("kernel32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern HINSTANCE__* LoadLibraryA(sbyte* p0);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("kernel32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern void Sleep(uint p0);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("kernel32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern int FreeLibrary(HINSTANCE__* p0);
 
-    [System.Runtime.InteropServices.DllImport("",
-                                              EntryPoint = "",
+    [System.Runtime.InteropServices.DllImport("kernel32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
@@ -777,7 +707,7 @@ internal unsafe partial class Module1
                     return *(ushort*)(x * 2 + (byte*)t);
 
                 case 2:
-                    return (uint)*(int*)(((x * 3) + (byte*)t));
+                    return (uint)(*(ushort*)((x * 3) + (byte*)t) | *((x * 3) + 2 + (byte*)t) << 16);
 
                 case 3:
                     return (uint)*(int*)((x * 4) + (byte*)t);

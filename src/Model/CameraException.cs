@@ -43,6 +43,11 @@ namespace Imaging.Model
 			get { return (CameraError)Module1.mf; }
 		}
 
+		public static string LastErrorMessage
+		{
+			get { return Module1.ErrorMessage; }
+		}
+
 		private readonly CameraError errorCode;
 	}
 }

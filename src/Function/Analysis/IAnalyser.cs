@@ -136,7 +136,7 @@ namespace Imaging.Model.Analysis
 		{
 			if(FullPrecision == digits)
 				throw new ArgumentException("digits");
-			if (digits < 0 && digits > 5)
+			if (digits < 0 || digits > 5)
 				throw new ArgumentOutOfRangeException("precision");
 
 			scale = Math.Pow(10.0, digits);
@@ -154,7 +154,7 @@ namespace Imaging.Model.Analysis
 
 		public static void CheckPrecision(int precision)
 		{
-			if (FullPrecision != precision && precision < 0 && precision > 5)
+			if (FullPrecision != precision && (precision < 0 || precision > 5))
 				throw new ArgumentOutOfRangeException("precision");
 		}
 

@@ -27,6 +27,18 @@ namespace Imaging.Model.Analysis
 			return settingsName;
 		}}
 
+		public double[] GetResults (int sequence, int image)
+		{
+			if (!compositor.ContainsImage(image))
+				return null;
+			double[] results = new double[analysers.Count];
+			int index = 0;
+			foreach (KeyValuePair<IRegionOfInterest, IAnalyser> pair in analysers)
+				using (IPixelEnumerator pixels = compositor.CreatePixelEnumerator(sequence, image))
+					results[index++] = pair.Key.GetAnalysisResult(pair.Value, pixels);
+			return results;
+		}
+
 		private readonly IDictionary<IRegionOfInterest, IAnalyser> analysers;
 		private readonly IImageCompositor compositor;
 		private readonly string settingsName;

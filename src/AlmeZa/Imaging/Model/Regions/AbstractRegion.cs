@@ -193,6 +193,7 @@ namespace Imaging.Model.Regions
 			SizeF self = size;
 			PointF location = GetLeftLabelPosition(size, scale);
 			PointF start = GetRightLabelPosition(self, scale);
+			float canvasWidth = graphics.VisibleClipBounds.Width;
 			if (start.X >= canvasWidth - self.Width && start.X >= 2f)
 				boundsOfLabel = new Rectangle(Point.Round(location), Size.Ceiling(self));
 			else

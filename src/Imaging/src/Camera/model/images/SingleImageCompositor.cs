@@ -10,6 +10,11 @@ namespace Imaging.Model.Images
     {
         private readonly Int32 image;
 
+        public SingleImageCompositor(Int32 image)
+        {
+            this.image = image;
+        }
+
         public Int32 Image
         {
             get { return image; }
@@ -17,7 +22,7 @@ namespace Imaging.Model.Images
 
         public override unsafe void RenderImage(Int32 sequence, Int32 image)
         {
-            if (0 == Toolbox.ReadSequenceFromBitmapFile(Toolbox.GetImageName(sequence, image)))
+            if (0 == Module1.ReadSequenceFromBitmapFile(Module1.GetImageName(sequence, image)))
                 throw new CameraException();
         }
 

@@ -14,6 +14,15 @@ namespace Imaging.Model.Images
 
         private readonly Int32 trigger;
 
+        public RatioImageCompositor(Int32 image1, Int32 ratio1, Int32 image2, Int32 ratio2)
+        {
+            this.image1 = image1;
+            this.ratio1 = ratio1;
+            this.image2 = image2;
+            this.ratio2 = ratio2;
+            this.trigger = Math.Max(image1, image2);
+        }
+
         public Int32 Image1
         {
             get { return image1; }
@@ -36,7 +45,7 @@ namespace Imaging.Model.Images
 
         public override void RenderImage(Int32 sequence, Int32 image)
         {
-            if(0 == Toolbox.RenderRatioImage(sequence, image1, ratio1, image2, ratio2))
+            if(0 == Module1.RenderRatioImage(sequence, image1, ratio1, image2, ratio2))
                 throw new CameraException();
         }
 

@@ -1,0 +1,10 @@
+using System;
+using System.ComponentModel;
+
+namespace TIDA.Collections
+{
+    public class EnhancedBindingList<T>
+        : BindingList<T>
+    {
+    }
+}
