@@ -221,7 +221,8 @@ internal unsafe partial class Module1
         delete(a);
     }
 
-    // The bitmap of an image of the sequence, read from its file once; null after ThrowError.
+    // The bitmap of an image of the sequence, read from its file once while the sequence stays;
+    // null after ThrowError.
     internal static Bitmap* GetSequenceImage(int sequence, int image)
     {
         if (null == sequenceBuffer)
@@ -232,19 +233,25 @@ internal unsafe partial class Module1
         if (sequence != *(int*)(a + 8))
         {
             xh(sequenceBuffer);
-            var slots = (int*)@new((uint)(mm * 4));
-            for (var index = 0; index < mm; index++)
-            {
-                slots[index] = 0;
-            }
-            *(int*)a = (int)slots;
-            *(int*)(a + 4) = mm;
             *(int*)(a + 8) = sequence;
         }
-        if ((uint)image >= (uint)*(int*)(a + 4))
+        if (image < 0)
         {
             ThrowError(GetImageName(sequence, image), IceCamError.OutOfRange);
             return null;
+        }
+        var count = *(int*)(a + 4);
+        if (image >= count)
+        {
+            var room = Math.Max(mm, image + 1);
+            var slots = (int*)@new((uint)(room * 4));
+            for (var index = 0; index < room; index++)
+            {
+                slots[index] = index < count ? ((int*)*(int*)a)[index] : 0;
+            }
+            delete((void*)*(int*)a);
+            *(int*)a = (int)slots;
+            *(int*)(a + 4) = room;
         }
         var slot = (int*)*(int*)a + image;
         if (0 == *slot)

@@ -6,7 +6,7 @@ namespace Imaging.Model.Images
 {
 internal class BytePixelEnumerator : IPixelEnumerator
 {
-	public unsafe BytePixelEnumerator (Data.Bitmap bitmap)
+	public unsafe BytePixelEnumerator (in Data.Bitmap bitmap)
 	{
 		mImage = bitmap;
 		Bind (0, 0, 0);

@@ -6,7 +6,7 @@ namespace Imaging.Model.Images
 {
 internal class UShortPixelEnumerator : IPixelEnumerator
 {
-	public unsafe UShortPixelEnumerator (Data.Bitmap image)
+	public unsafe UShortPixelEnumerator (in Data.Bitmap image)
 	{
 		mImage = image;
 		Bind (0, 0, 0);

@@ -4,7 +4,7 @@ namespace Imaging.Model.Images
 {
 internal class ByteRatioPixelEnumerator : IPixelEnumerator
 {
-	public unsafe ByteRatioPixelEnumerator (Data.Bitmap image1, int ratio1, Data.Bitmap image2, int ratio2)
+	public unsafe ByteRatioPixelEnumerator (in Data.Bitmap image1, int ratio1, in Data.Bitmap image2, int ratio2)
 	{
 		mIterator0 = new BytePixelEnumerator(image1);
 		mIterator1 = new BytePixelEnumerator(image2);

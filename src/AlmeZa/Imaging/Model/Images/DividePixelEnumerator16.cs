@@ -4,7 +4,7 @@ namespace Imaging.Model.Images
 {
 internal class UShortRatioPixelEnumerator : IPixelEnumerator
 {
-	public unsafe UShortRatioPixelEnumerator (Data.Bitmap image1, int ratio1, Data.Bitmap image2, int ratio2)
+	public unsafe UShortRatioPixelEnumerator (in Data.Bitmap image1, int ratio1, in Data.Bitmap image2, int ratio2)
 	{
 		mIterator0 = new UShortPixelEnumerator(image1);
 		mIterator1 = new UShortPixelEnumerator(image2);
