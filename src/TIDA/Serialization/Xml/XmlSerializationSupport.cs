@@ -11,7 +11,6 @@ namespace TIDA.Serialization.Xml
     {
         private readonly XmlRootWithLegacyAttribute root;
         private readonly XmlSerializer serializer;
-        private XmlSerializer legacySerializer;
 
         public XmlSerializationSupport()
         {
@@ -27,23 +26,34 @@ namespace TIDA.Serialization.Xml
 
         public T Load(String fileName)
         {
-            using (XmlReader reader = XmlReader.Create(fileName))
-            {
-                reader.MoveToContent();
-                if (null != root && null != root.LegacyNamespace && reader.NamespaceURI == root.LegacyNamespace)
-                {
-                    if (null == legacySerializer)
-                    {
-                        XmlRootAttribute legacyRoot = new XmlRootAttribute(root.ElementName);
-                        legacyRoot.Namespace = root.LegacyNamespace;
-                        legacyRoot.IsNullable = root.IsNullable;
-                        legacySerializer = new XmlSerializer(typeof(T), null, new Type[0], legacyRoot, root.LegacyNamespace);
-                    }
-
-                    return (T)legacySerializer.Deserialize(reader);
-                }
-
+            using (LegacyReader reader = new LegacyReader(fileName, root))
                 return (T)serializer.Deserialize(reader);
+        }
+
+        // Reads the elements of the legacy namespace as if they were in the current one.
+        private class LegacyReader
+            : XmlTextReader
+        {
+            private readonly String legacyNamespace;
+            private readonly String currentNamespace;
+
+            public LegacyReader(String fileName, XmlRootWithLegacyAttribute root)
+                : base(fileName)
+            {
+                if (null != root && null != root.LegacyNamespace)
+                {
+                    legacyNamespace = root.LegacyNamespace;
+                    currentNamespace = NameTable.Add(root.Namespace ?? String.Empty);
+                }
+            }
+
+            public override String NamespaceURI
+            {
+                get
+                {
+                    String value = base.NamespaceURI;
+                    return (null != legacyNamespace && value == legacyNamespace) ? currentNamespace : value;
+                }
             }
         }
     }
