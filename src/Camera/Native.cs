@@ -34,8 +34,7 @@ internal struct File
         public enum Enum : uint
         {
             Read = 0x80000000,
-            Write = 0x40000000,
-            ReadWrite = Read | Write
+            Write = 0x40000000
         }
     }
 
@@ -44,8 +43,7 @@ internal struct File
         public enum Enum : uint
         {
             None = 0,
-            Read = 0x1,
-            Write = 0x2
+            Read = 0x1
         }
     }
 }
