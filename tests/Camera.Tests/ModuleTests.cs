@@ -28,20 +28,19 @@ namespace Camera.Tests
             Assert.Equal("movie", Assert.Throws<ArgumentException>(() => CameraException.Raise("movie")).ParamName);
         }
 
-        static Data.Bitmap Pixmap(int width, int height, int depth)
+        static void Pixmap(Data.Bitmap* bitmap, int width, int height, int depth)
         {
-            var bitmap = default(Data.Bitmap);
-            *(int*)((byte*)&bitmap + 8) = width;
-            *(int*)((byte*)&bitmap + 12) = height;
-            *(ushort*)((byte*)&bitmap + 18) = (ushort)depth;
-            Assert.Equal(1, Module1.Pixmap(&bitmap));
-            return bitmap;
+            *(int*)((byte*)bitmap + 8) = width;
+            *(int*)((byte*)bitmap + 12) = height;
+            *(ushort*)((byte*)bitmap + 18) = (ushort)depth;
+            Assert.Equal(1, Module1.Pixmap(bitmap));
         }
 
         [Fact]
         public void BitmapHelpersAddressRowsBottomUpAndPixelsByDepth()
         {
-            Data.Bitmap bitmap = Pixmap(3, 2, 24);
+            Data.Bitmap bitmap = default(Data.Bitmap), other = default(Data.Bitmap);
+            Pixmap(&bitmap, 3, 2, 24);
             Assert.Equal(24u, Module1.CalculatePitch((tagBITMAPINFOHEADER*)((byte*)&bitmap + 4)));
             Assert.Equal(24, *(int*)((byte*)&bitmap + 24));
             byte* bits = (byte*)*(int*)((byte*)&bitmap + 16428);
@@ -61,7 +60,7 @@ namespace Camera.Tests
             *(ushort*)((byte*)&bitmap + 18) = 32;
             Assert.Equal(0x08070605u, Module1.GetPixel(&bitmap, 1, 1));
 
-            Data.Bitmap other = Pixmap(3, 2, 32);
+            Pixmap(&other, 3, 2, 32);
             Assert.Equal(1, Module1.IsCompatible(&bitmap, &other));
             Assert.Equal(1, Module1.IsCompatible(&bitmap, 3, 2, 32));
             Assert.Equal(0, Module1.IsCompatible(&bitmap, 3, 3, 32));
@@ -72,7 +71,9 @@ namespace Camera.Tests
         [Fact]
         public void ConversionsBetween8And16BitWithAndWithoutALookupTable()
         {
-            Data.Bitmap wide = Pixmap(2, 1, 16), narrow = Pixmap(2, 1, 8);
+            Data.Bitmap wide = default(Data.Bitmap), narrow = default(Data.Bitmap), host = default(Data.Bitmap);
+            Pixmap(&wide, 2, 1, 16);
+            Pixmap(&narrow, 2, 1, 8);
             ushort* words = (ushort*)*(int*)((byte*)&wide + 16428);
             byte* bytes = (byte*)*(int*)((byte*)&narrow + 16428);
             words[0] = 0x0FF0;
@@ -92,7 +93,7 @@ namespace Camera.Tests
             Module1.ConvertTo16Bit(&wide, &narrow, lut);
             Assert.Equal(new ushort[] { 4095 - 0xABA, 4095 - 0x101 }, new[] { words[0], words[1] });
 
-            Data.Bitmap host = Pixmap(2, 1, 16);
+            Pixmap(&host, 2, 1, 16);
             Module1.ConvertToHostEndian(&host, &wide, lut);
             ushort* converted = (ushort*)*(int*)((byte*)&host + 16428);
             Assert.Equal(new ushort[] { 0xABA, 0x101 }, new[] { converted[0], converted[1] });
