@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using Bitmap = Data.Bitmap;
 using IceCamError = Imaging.Model.CameraError;
@@ -20,7 +19,7 @@ internal unsafe partial class Module1
     private static Bitmap* currentImage;
     private static SequenceBuffer* sequenceBuffer;
     private static sbyte* imageName;
-    private static readonly Dictionary<string, IntPtr> texts = new Dictionary<string, IntPtr>();
+    private static readonly IntPtr pixmapLocation = Marshal.StringToHGlobalAnsi("Pixmap");
 
     internal static void yd(sbyte* location, IceCamError error, int systemError)
     {
@@ -32,17 +31,6 @@ internal unsafe partial class Module1
 
     internal static void aai()
     {
-    }
-
-    private static sbyte* Text(string text)
-    {
-        IntPtr t;
-        if (!texts.TryGetValue(text, out t))
-        {
-            t = Marshal.StringToHGlobalAnsi(text);
-            texts[text] = t;
-        }
-        return (sbyte*)t;
     }
 
     internal static int OpenMovie(sbyte* folder)
@@ -133,7 +121,7 @@ internal unsafe partial class Module1
         var t = @new(size);
         if (null == t)
         {
-            ThrowError(Text("Pixmap"), IceCamError.OutOfMemory);
+            ThrowError((sbyte*)pixmapLocation, IceCamError.OutOfMemory);
             return 0;
         }
         *(int*)((byte*)a + 16428) = (int)t;
