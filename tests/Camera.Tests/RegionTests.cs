@@ -193,8 +193,12 @@ namespace Camera.Tests
             Assert.Throws<ArgumentException>(() => collection.Add(b));
             Assert.Throws<ArgumentException>(() => collection[0] = b);
 
+            var d = new RectangularRegion(new Rectangle(1, 1, 4, 4));
+            collection[0] = d;
+            Assert.Equal(new[] { -1, 0 }, new[] { a.Index, d.Index });
+
             collection.Clear();
-            Assert.Equal(new[] { -1, -1 }, new[] { a.Index, c.Index });
+            Assert.Equal(new[] { -1, -1 }, new[] { d.Index, c.Index });
             Assert.Empty(collection.DrawingOrder);
         }
 

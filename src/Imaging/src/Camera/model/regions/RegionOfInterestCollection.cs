@@ -62,9 +62,10 @@ namespace Imaging.Model.Regions
                 if (-1 != roi.Index)
                     throw new ArgumentException("ROI is member of another ROI collection already", "roi");
 
-                roi.Index = this.Count;
+                roi.Index = this[index].Index;
                 roi.PropertyChanged += new PropertyChangedEventHandler(roi_PropertyChanged);
                 this[index].PropertyChanged -= new PropertyChangedEventHandler(roi_PropertyChanged);
+                this[index].Index = -1;
 
                 drawingOrder.Remove(this[index]);
                 drawingOrder.Add(roi);
