@@ -14,6 +14,7 @@ internal unsafe partial class Module1
     private const uint FILE_SHARE_READ = 0x1;
     private const uint CREATE_ALWAYS = 2;
     private const uint OPEN_EXISTING = 3;
+    private const uint OPEN_ALWAYS = 4;
     private static readonly IntPtr INVALID_HANDLE_VALUE = new IntPtr(-1);
 
     //+Reference to external methods---------------------------------------------------------
@@ -783,7 +784,7 @@ internal unsafe partial class Module1
     {
         if (!(null == path))
         {
-            var handle = CreateFileA(path, GENERIC_WRITE, FILE_SHARE_READ, null, CREATE_ALWAYS, 0, null);
+            var handle = CreateFileA(path, GENERIC_WRITE, FILE_SHARE_READ, null, OPEN_ALWAYS, 0, null);
             if (!(INVALID_HANDLE_VALUE == (IntPtr)handle))
             {
                 CloseHandle(handle);

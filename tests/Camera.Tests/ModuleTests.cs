@@ -144,6 +144,9 @@ namespace Camera.Tests
             Assert.Equal(0, Module1.SetCurrentDirectory(Helpers.Ansi(Path.Combine(folder, "missing"))));
 
             Assert.Equal(1, Module1.WritePermitted(Helpers.Ansi(Path.Combine(folder, "probe"))));
+            System.IO.File.WriteAllText(Path.Combine(folder, "probe"), "kept");
+            Assert.Equal(1, Module1.WritePermitted(Helpers.Ansi(Path.Combine(folder, "probe"))));
+            Assert.Equal("kept", System.IO.File.ReadAllText(Path.Combine(folder, "probe")));
             Assert.Equal(0, Module1.WritePermitted(missing));
             Assert.Equal(0, Module1.WritePermitted(Helpers.Ansi(folder)));
             Assert.Equal(0, Module1.WritePermitted(null));
