@@ -295,7 +295,7 @@ internal unsafe partial class Module1
             var row = (byte*)GetLine(a, y);
             pixels.Bind(y, 0, width - 1);
             var x = 0;
-            do
+            while (pixels.MoveNext())
             {
                 if (depth <= 8)
                 {
@@ -307,7 +307,6 @@ internal unsafe partial class Module1
                 }
                 x++;
             }
-            while (pixels.MoveNext());
         }
         return 1;
     }

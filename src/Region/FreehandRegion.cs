@@ -31,8 +31,9 @@ namespace Imaging.Model.Regions
 
 				if (!vertices.Equals(value))
 				{
+					List<Point> copy = new List<Point>(value);
 					vertices.Clear();
-					vertices.AddRange(value);
+					vertices.AddRange(copy);
 					ResetStripeSets();
 					OnPropertyChanged("Vertices");
 				}

@@ -140,8 +140,8 @@ namespace Camera.Tests
             AnalysisContext context = settings.CreateAnalysisContext(regions);
 
             Assert.Null(context.GetResults(0, 1));
-            // image 2 of sequence 0 holds 30 + x; a stripe reads the pixels after its left edge
-            Assert.Equal(new[] { 32.0, 36.0 }, context.GetResults(0, 2));
+            // image 2 of sequence 0 holds 30 + x; a stripe reads its pixels from left to right, both included
+            Assert.Equal(new[] { 31.5, 35.5 }, context.GetResults(0, 2));
         }
     }
 }

@@ -12,7 +12,7 @@ namespace Camera.Tests
         {
             var values = new System.Collections.Generic.List<int>();
             pixels.Bind(y, 0, 7);
-            do values.Add(pixels.Current); while (pixels.MoveNext());
+            while (pixels.MoveNext()) values.Add(pixels.Current);
             return values.ToArray();
         }
 
@@ -62,7 +62,11 @@ namespace Camera.Tests
             compositor.RenderImage(0, 1);
             Assert.Equal(20u, Module1.GetPixel(Module1.GetCurrentImage(), 0, 0));
             using (IPixelEnumerator pixels = compositor.CreatePixelEnumerator(0, 0))
+            {
+                Assert.True(pixels.MoveNext());
                 Assert.Equal(10, pixels.Current);
+                Assert.False(pixels.MoveNext());
+            }
         }
 
         [Fact]
@@ -123,7 +127,10 @@ namespace Camera.Tests
             compositor.CreatePixelEnumerator(0, 1).Dispose();
             System.IO.File.Delete(Path.Combine(folder, "0000_01.bmp"));
             using (IPixelEnumerator pixels = compositor.CreatePixelEnumerator(0, 1))
+            {
+                Assert.True(pixels.MoveNext());
                 Assert.Equal(20, pixels.Current);
+            }
 
             compositor.CreatePixelEnumerator(1, 1).Dispose();
             var error = Assert.Throws<CameraException>(() => compositor.CreatePixelEnumerator(0, 1));

@@ -53,7 +53,7 @@ namespace Camera.Tests
             Assert.True(region.IsValid);
             Assert.True(region.Contains(new Point(4, 5)));
             Assert.False(region.Contains(new Point(10, 5)));
-            Assert.Equal(20, Cover(region).Count);
+            Assert.Equal(25, Cover(region).Count);
 
             var changes = Changes(region);
             region.Offset(new Point(5, 1));
@@ -106,6 +106,10 @@ namespace Camera.Tests
             Assert.True(region.Contains(new Point(2, 8)));
             Assert.Equal(new[] { "Vertices" }, changes);
             Assert.Equal(cover.Count, Cover(region).Count);
+
+            region.Vertices = region.Vertices;
+            Assert.Equal(8, region.Vertices.Count);
+            Assert.Equal(cover.Count, Cover(region).Count);
         }
 
         [Fact]
@@ -132,6 +136,7 @@ namespace Camera.Tests
             Assert.Equal(new[] { "Min" }, region.AssignedSettings);
             Assert.Equal(5, changes);
             region.AssignedSettings = new[] { "A", "B" };
+            region.AssignedSettings = region.AssignedSettings;
             Assert.Equal(new[] { "A", "B" }, region.AssignedSettings);
 
             Assert.Throws<ArgumentNullException>(() => region.AddSettings(null));

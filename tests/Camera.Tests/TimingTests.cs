@@ -108,14 +108,14 @@ namespace Camera.Tests
             Assert.Equal(new[] { 120, 4, 2, 3 }, new[] { Field(&e, 8), Field(&e, 12), Field(&e, 16), Field(&e, 24) });
             SampleEventArgs.Sample[] samples = Samples(&e);
             Assert.Equal(new[] { 0, 1 }, new[] { samples[0].Index, samples[1].Index });
-            Assert.Equal(new[] { 42.0, 46.0 }, new[] { samples[0].Value, samples[1].Value });
+            Assert.Equal(new[] { 41.5, 45.5 }, new[] { samples[0].Value, samples[1].Value });
 
             *(int*)((byte*)&e + 4) = 2;
             Module1.FillTimingInformation(&timing, &e);
             samples = Samples(&e);
             Assert.Single(samples);
             Assert.Equal(2, samples[0].Index);
-            Assert.Equal(64.0, samples[0].Value);
+            Assert.Equal(63.5, samples[0].Value);
 
             contexts.Add(Context(2, new CircularRegion(new Point(3, 2), 2)));
             Module1.FillTimingInformation(&timing, &e);

@@ -33,7 +33,7 @@ internal class BytePixelEnumerator : IPixelEnumerator
 	}
 	public unsafe virtual void Reset ()
 	{
-		mByte = mByte0;
+		mByte = null == mByte0 ? null : mByte0 - 1;
 	}
 	unsafe public virtual bool MoveNext ()
 	{

@@ -32,7 +32,7 @@ internal class UShortPixelEnumerator : IPixelEnumerator
 	}
 	public unsafe virtual void Reset ()
 	{
-		mByte = mByte0;
+		mByte = null == mByte0 ? null : mByte0 - 1;
 	}
 	unsafe public virtual bool MoveNext ()
 	{

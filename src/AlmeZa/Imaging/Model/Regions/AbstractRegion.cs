@@ -54,8 +54,9 @@ namespace Imaging.Model.Regions
 		public virtual IList<string> AssignedSettings {
 			get {return settings;}
 			set {
+				List<string> copy = new List<string>(value);
 				settings.Clear();
-				foreach (string s in value)
+				foreach (string s in copy)
 					settings.Add(s);
 			}
 		}
