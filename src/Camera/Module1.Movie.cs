@@ -1,43 +1,39 @@
 using System;
 using System.Runtime.InteropServices;
 using Bitmap = Data.Bitmap;
-using IceCamError = Imaging.Model.CameraError;
+using Imaging.Model;
 
-// The module's members that Module1.cs uses and does not hold: errors, the open movie and
-// its bitmap files, the sequence buffer, the timing table and the samples.
+// The module's errors, the open movie and its bitmap files, the sequence buffer, the timing
+// table and the samples.
 internal unsafe partial class Module1
 {
     private const uint FILE_BEGIN = 0;
 
-    internal static int mf;
+    internal static int ErrorCode;
     internal static string ErrorMessage;
-    internal static int mp;
-    internal static int mm;
-    internal static int gg;
-    internal static int gj;
+    internal static int SequenceCount;
+    internal static int ImagesPerSequence;
+    internal static int Antialiasing;
+    internal static int RelaxedCompatibility;
 
     private static Bitmap* currentImage;
     private static SequenceBuffer* sequenceBuffer;
     private static sbyte* imageName;
     private static readonly IntPtr pixmapLocation = Marshal.StringToHGlobalAnsi("Pixmap");
 
-    internal static void yd(sbyte* location, IceCamError error, int systemError)
+    internal static void SetError(sbyte* location, CameraError error, int systemError)
     {
-        mf = (int)error;
+        ErrorCode = (int)error;
         ErrorMessage = 0 == systemError
             ? string.Format("{0}: {1}", new string(location), error)
             : string.Format("{0}: {1} (system error {2})", new string(location), error, systemError);
-    }
-
-    internal static void aai()
-    {
     }
 
     internal static int OpenMovie(sbyte* folder)
     {
         if (0 == SetCurrentDirectory(folder))
         {
-            ThrowError(folder, IceCamError.InvalidDirectory);
+            ThrowError(folder, CameraError.InvalidDirectory);
             return 0;
         }
         int sequences = 0, images = 0;
@@ -60,15 +56,15 @@ internal unsafe partial class Module1
         }
         if (0 == sequences)
         {
-            ThrowError(folder, IceCamError.InvalidMovie);
+            ThrowError(folder, CameraError.InvalidMovie);
             return 0;
         }
         if (null != sequenceBuffer)
         {
-            xh(sequenceBuffer);
+            ClearSequenceBuffer(sequenceBuffer);
         }
-        mp = sequences;
-        mm = images;
+        SequenceCount = sequences;
+        ImagesPerSequence = images;
         return 1;
     }
 
@@ -97,7 +93,7 @@ internal unsafe partial class Module1
         return currentImage;
     }
 
-    internal static int wn(Bitmap* a, int width, int height, int depth)
+    internal static int Pixmap(Bitmap* a, int width, int height, int depth)
     {
         var bits = (uint)*(int*)((byte*)a + 16428);
         var keep = 0 != bits && 0 != IsCompatible(a, width, height, depth);
@@ -121,7 +117,7 @@ internal unsafe partial class Module1
         var t = @new(size);
         if (null == t)
         {
-            ThrowError((sbyte*)pixmapLocation, IceCamError.OutOfMemory);
+            ThrowError((sbyte*)pixmapLocation, CameraError.OutOfMemory);
             return 0;
         }
         *(int*)((byte*)a + 16428) = (int)t;
@@ -138,12 +134,12 @@ internal unsafe partial class Module1
         var file = default(File);
         if (0 == FileOpen(&file, fileName, File.AccessMode.Enum.Read, File.ShareMode.Enum.Read))
         {
-            ThrowError(fileName, IceCamError.InvalidFile);
+            ThrowError(fileName, CameraError.InvalidFile);
             return 0;
         }
         var error = ReadBitmap(a, &file);
         FileClose(&file);
-        if (IceCamError.None != error)
+        if (CameraError.None != error)
         {
             ThrowError(fileName, error);
             return 0;
@@ -152,26 +148,26 @@ internal unsafe partial class Module1
     }
 
     // A BITMAPFILEHEADER (14 bytes), a BITMAPINFOHEADER, the palette and the bits.
-    private static IceCamError ReadBitmap(Bitmap* a, File* file)
+    private static CameraError ReadBitmap(Bitmap* a, File* file)
     {
         var header = stackalloc byte[54];
         var handle = (void*)*(int*)((byte*)file + 4);
         uint read;
         if (0 == ReadFile(handle, header, 54, &read, null) || read < 54)
         {
-            return IceCamError.ShortRead;
+            return CameraError.ShortRead;
         }
         var info = (tagBITMAPINFOHEADER*)(header + 14);
         int width = *(int*)(header + 18), height = *(int*)(header + 22), depth = *(ushort*)(header + 28);
         if ('B' != header[0] || 'M' != header[1] || *(int*)(header + 14) < 40 || 0 != *(int*)(header + 30)
             || width <= 0 || height <= 0 || (8 != depth && 16 != depth))
         {
-            return IceCamError.FileFormat;
+            return CameraError.FileFormat;
         }
         var offset = *(uint*)(header + 10);
         if (FileSize(file) < offset + CalculatePitch(info))
         {
-            return IceCamError.ShortRead;
+            return CameraError.ShortRead;
         }
         if (0 == IsCompatible(a, width, height, depth))
         {
@@ -181,7 +177,7 @@ internal unsafe partial class Module1
         Buffer.MemoryCopy(info, (byte*)a + 4, 40, 40);
         if (0 == Pixmap(a))
         {
-            return IceCamError.OutOfMemory;
+            return CameraError.OutOfMemory;
         }
         var colors = *(uint*)(header + 46);
         if (0 == colors && depth <= 8)
@@ -192,15 +188,15 @@ internal unsafe partial class Module1
         FileSeek(file, 14 + *(uint*)(header + 14), FILE_BEGIN);
         if (0 == ReadFile(handle, (byte*)a + 44, colors * 4, &read, null) || read < colors * 4)
         {
-            return IceCamError.ShortRead;
+            return CameraError.ShortRead;
         }
         var size = (uint)*(int*)((byte*)a + 24);
         FileSeek(file, offset, FILE_BEGIN);
         if (0 == ReadFile(handle, (void*)*(int*)((byte*)a + 16428), size, &read, null) || read < size)
         {
-            return IceCamError.ShortRead;
+            return CameraError.ShortRead;
         }
-        return IceCamError.None;
+        return CameraError.None;
     }
 
     private static void DeleteBitmap(Bitmap* a)
@@ -220,18 +216,18 @@ internal unsafe partial class Module1
         var a = (byte*)sequenceBuffer;
         if (sequence != *(int*)(a + 8))
         {
-            xh(sequenceBuffer);
+            ClearSequenceBuffer(sequenceBuffer);
             *(int*)(a + 8) = sequence;
         }
         if (image < 0)
         {
-            ThrowError(GetImageName(sequence, image), IceCamError.OutOfRange);
+            ThrowError(GetImageName(sequence, image), CameraError.OutOfRange);
             return null;
         }
         var count = *(int*)(a + 4);
         if (image >= count)
         {
-            var room = Math.Max(mm, image + 1);
+            var room = Math.Max(ImagesPerSequence, image + 1);
             var slots = (int*)@new((uint)(room * 4));
             for (var index = 0; index < room; index++)
             {
@@ -256,7 +252,7 @@ internal unsafe partial class Module1
         return (Bitmap*)*slot;
     }
 
-    internal static void xh(SequenceBuffer* a)
+    internal static void ClearSequenceBuffer(SequenceBuffer* a)
     {
         var slots = (int*)*(int*)a;
         for (var index = 0; index < *(int*)((byte*)a + 4); index++)
@@ -282,7 +278,7 @@ internal unsafe partial class Module1
         }
         var a = GetCurrentImage();
         int width = first->mWidth, height = first->mHeight, depth = *(ushort*)((byte*)first + 18);
-        if (0 == wn(a, width, height, depth))
+        if (0 == Pixmap(a, width, height, depth))
         {
             return 0;
         }
@@ -312,7 +308,7 @@ internal unsafe partial class Module1
     }
 
     // The timestamps: +12 sequences x images values, +16 the address of each sequence's row.
-    internal static void aaq(Timing* a, int sequences, int images, int value)
+    internal static void AllocateTimestamps(Timing* a, int sequences, int images, int value)
     {
         DestroyTables(a);
         var table = (int*)@new((uint)(Math.Max(sequences * images, 1) * 4));
@@ -349,13 +345,13 @@ internal unsafe partial class Module1
         return null;
     }
 
-    internal static int aav(Timing* a, int sequence, int image)
+    internal static int GetTimestamp(Timing* a, int sequence, int image)
     {
         var t = TimestampOf(a, sequence, image);
         return null == t ? 0 : *t;
     }
 
-    internal static void aax(Timing* a, int sequence, int image, int value)
+    internal static void SetTimestamp(Timing* a, int sequence, int image, int value)
     {
         var t = TimestampOf(a, sequence, image);
         if (null != t)
@@ -368,7 +364,7 @@ internal unsafe partial class Module1
         }
     }
 
-    internal static void yv(SampleEventArgsIntern* e, int index, double value)
+    internal static void AddSample(SampleEventArgsIntern* e, int index, double value)
     {
         var filled = *(int*)((byte*)e + 16);
         if (filled < *(int*)((byte*)e + 24))

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using Bitmap = Data.Bitmap;
-using IceCamError = Imaging.Model.CameraError;
+using Imaging.Model;
 
 internal unsafe partial class Module1
 {
@@ -348,7 +348,7 @@ internal unsafe partial class Module1
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern int FindNextFileA(void* p0, _WIN32_FIND_DATAA* p1);
 
-    [System.Runtime.InteropServices.DllImport("olE32.DLL",
+    [System.Runtime.InteropServices.DllImport("ole32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
@@ -362,7 +362,7 @@ internal unsafe partial class Module1
     [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.Unmanaged)]
     public static extern int WritePrivateProfileStringA(sbyte* p0, sbyte* p1, sbyte* p2, sbyte* p3);
 
-    [System.Runtime.InteropServices.DllImport("olE32.DLL",
+    [System.Runtime.InteropServices.DllImport("ole32.dll",
                                               SetLastError = true,
                                               CallingConvention = System.Runtime.InteropServices.CallingConvention.StdCall)]
     [System.Security.SuppressUnmanagedCodeSecurity]
@@ -547,7 +547,7 @@ internal unsafe partial class Module1
         var t = (uint)*(ushort*)((byte*)a + 18);
         s = (uint)*(int*)((byte*)a + 12);
         u = (uint)*(int*)((byte*)a + 8);
-        return wn(a, (int)u, (int)s, (int)t);
+        return Pixmap(a, (int)u, (int)s, (int)t);
     }
 
     internal static unsafe int IsCompatible(Bitmap* a, int width, int height, int depth)
@@ -574,14 +574,14 @@ internal unsafe partial class Module1
 
     internal static unsafe int QuerySaveOldFileFormat(sbyte* reason, sbyte* filename)
     {
-        if (gj == 0)
+        if (RelaxedCompatibility == 0)
         {
-            gj = TIDA.Controls.MessageDialog.Question(string.Format(
+            RelaxedCompatibility = TIDA.Controls.MessageDialog.Question(string.Format(
                     "{0}'{1}'.\r\nDo you wish to enable relaxed compatibility mode?",
                     new string(reason),
                     new string(filename))) ? 1 : 0;
         }
-        return gj;
+        return RelaxedCompatibility;
     }
 
     internal static unsafe SequenceBuffer* ConstructSequenceBuffer(SequenceBuffer* a)
@@ -596,7 +596,7 @@ internal unsafe partial class Module1
 
     internal static unsafe void DestroySequenceBuffer(SequenceBuffer* a)
     {
-        xh(a);
+        ClearSequenceBuffer(a);
     }
 
     internal static unsafe int FileOpen(File* a, sbyte* filename, File.AccessMode.Enum accessMode, File.ShareMode.Enum shareMode)
@@ -733,14 +733,14 @@ internal unsafe partial class Module1
         return GetFileTime((void*)*(int*)((byte*)a + 4), null, null, lastWriteTime);
     }
 
-    internal static unsafe void ThrowError(sbyte* location, IceCamError error)
+    internal static unsafe void ThrowError(sbyte* location, CameraError error)
     {
-        yd(location, error, 0);
+        SetError(location, error, 0);
     }
 
     internal static unsafe void ThrowError(sbyte* location, RuntimeError* error)
     {
-        yd(location, (IceCamError)(*(int*)((byte*)error + 4)), *(int*)((byte*)error + 8));
+        SetError(location, (CameraError)(*(int*)((byte*)error + 4)), *(int*)((byte*)error + 8));
     }
 
     internal static unsafe void SetBitmapRenderer(RenderContext* a, BitmapRenderer* renderer)
@@ -810,17 +810,17 @@ internal unsafe partial class Module1
 
     internal static int GetSequenceCount()
     {
-        return mp;
+        return SequenceCount;
     }
 
     internal static int GetImagesPerSequence()
     {
-        return mm;
+        return ImagesPerSequence;
     }
 
     internal static void SetAntialiasing(int enable)
     {
-        gg = enable;
+        Antialiasing = enable;
     }
 
     internal static unsafe int GetMoviePath(sbyte* path, uint len)
@@ -879,8 +879,8 @@ internal unsafe partial class Module1
                 counting.Dispose();
             }
         }
-        *(int*)((byte*)e + 8) = aav(timing, *(int*)e, *(int*)((byte*)e + 4));
-        *(int*)((byte*)e + 12) = *(int*)e * mm + *(int*)((byte*)e + 4);
+        *(int*)((byte*)e + 8) = GetTimestamp(timing, *(int*)e, *(int*)((byte*)e + 4));
+        *(int*)((byte*)e + 12) = *(int*)e * ImagesPerSequence + *(int*)((byte*)e + 4);
         double[] results;
         Imaging.Model.Analysis.AnalysisContext context;
         if (regionCount > *(int*)((byte*)e + 24))
@@ -909,7 +909,7 @@ internal unsafe partial class Module1
                 {
                     for (var resultIndex = 0; resultIndex < results.Length; resultIndex++)
                     {
-                        yv(e, index, results[resultIndex]);
+                        AddSample(e, index, results[resultIndex]);
                         index = index + 1;
                     }
                 }
@@ -1078,7 +1078,6 @@ internal unsafe partial class Module1
 
     internal static void InitializeAllocationCounter()
     {
-        aai();
     }
 
     internal static unsafe Timing* ConstructTiming(Timing* a)
@@ -1089,7 +1088,7 @@ internal unsafe partial class Module1
         *(int*)((byte*)a + 12) = 0;
         *(int*)((byte*)a + 16) = 0;
         *(int*)((byte*)a + 24) = 0;
-        aaq(a, GetSequenceCount(), GetImagesPerSequence(), 0);
+        AllocateTimestamps(a, GetSequenceCount(), GetImagesPerSequence(), 0);
         *(int*)((byte*)a + 24) = (int)CreateWaitableTimerA(null, 1, null);
         *(int*)a = GetSequenceCount();
         return a;
@@ -1097,7 +1096,7 @@ internal unsafe partial class Module1
 
     internal static unsafe void InitTiming(Timing* a)
     {
-        aaq(a, GetSequenceCount(), GetImagesPerSequence(), 0);
+        AllocateTimestamps(a, GetSequenceCount(), GetImagesPerSequence(), 0);
         *(int*)((byte*)a + 24) = (int)CreateWaitableTimerA(null, 1, null);
         *(int*)a = GetSequenceCount();
     }
@@ -1134,7 +1133,7 @@ internal unsafe partial class Module1
         {
             for (var image = 0; image < *(int*)((byte*)a + 4); image++)
             {
-                timing.SetTimestamp(sequence, image, aav(a, sequence, image));
+                timing.SetTimestamp(sequence, image, GetTimestamp(a, sequence, image));
             }
         }
         Imaging.Serialization.Imaging30.Timing30.Support.Save(new string(filename), timing);
@@ -1142,20 +1141,20 @@ internal unsafe partial class Module1
 
     internal static unsafe void ResetTiming(Timing* a, int exposureCount)
     {
-        aaq(a, 500, exposureCount, 0);
+        AllocateTimestamps(a, 500, exposureCount, 0);
         *(int*)a = 0;
         *(int*)((byte*)a + 20) = (int)GetTickCount();
     }
 
     internal static unsafe void RestartTiming(Timing* a, int sequence, int image)
     {
-        aax(a, sequence, image, (int)GetTickCount() - *(int*)((byte*)a + 20));
+        SetTimestamp(a, sequence, image, (int)GetTickCount() - *(int*)((byte*)a + 20));
     }
 
     internal static unsafe uint WaitForTimestamp(Timing* a, int sequence, int image)
     {
         uint t;
-        var due = (uint)(aav(a, sequence, image) + *(int*)((byte*)a + 20));
+        var due = (uint)(GetTimestamp(a, sequence, image) + *(int*)((byte*)a + 20));
         t = GetTickCount();
         if (due > t)
         {

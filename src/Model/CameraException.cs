@@ -40,7 +40,7 @@ namespace Imaging.Model
 
 		public static CameraError LastErrorCode
 		{
-			get { return (CameraError)Module1.mf; }
+			get { return (CameraError)Module1.ErrorCode; }
 		}
 
 		public static string LastErrorMessage

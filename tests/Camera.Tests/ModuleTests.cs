@@ -196,7 +196,7 @@ namespace Camera.Tests
             Assert.Equal((int)second, *(int*)&context);
 
             Module1.SetAntialiasing(1);
-            Assert.Equal(1, Module1.gg);
+            Assert.Equal(1, Module1.Antialiasing);
             Module1.InitializeAllocationCounter();
 
             var buffer = default(SequenceBuffer);
@@ -227,7 +227,7 @@ namespace Camera.Tests
         [Fact]
         public void RelaxedCompatibilityIsAskedOnceAndAYesIsKept()
         {
-            Module1.gj = 0;
+            Module1.RelaxedCompatibility = 0;
             Answer("No");
             Assert.Equal(0, Module1.QuerySaveOldFileFormat(Helpers.Ansi("Old format in "), Helpers.Ansi("movie.xml")));
             Answer("Yes");

@@ -30,7 +30,7 @@ namespace Camera.Tests
         static CountingAnalyser Cover(IRegionOfInterest region)
         {
             var bitmap = default(Data.Bitmap);
-            Assert.Equal(1, Module1.wn(&bitmap, 16, 16, 8));
+            Assert.Equal(1, Module1.Pixmap(&bitmap, 16, 16, 8));
             for (int y = 0; y < 16; y++)
                 for (int x = 0; x < 16; x++)
                     ((byte*)Module1.GetLine(&bitmap, y))[x] = (byte)x;

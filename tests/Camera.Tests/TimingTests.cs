@@ -33,10 +33,10 @@ namespace Camera.Tests
             Assert.Equal(new[] { 0, 4, 500 }, new[] { Field(&timing, 0), Field(&timing, 4), Field(&timing, 8) });
             Module1.Sleep(30);
             Module1.RestartTiming(&timing, 0, 1);
-            Assert.InRange(Module1.aav(&timing, 0, 1), 30, 1000);
+            Assert.InRange(Module1.GetTimestamp(&timing, 0, 1), 30, 1000);
             Assert.Equal(1, Field(&timing, 0));
 
-            Module1.aax(&timing, 1, 2, 60);
+            Module1.SetTimestamp(&timing, 1, 2, 60);
             Module1.RestartTiming(&timing);
             uint start = Module1.GetTickCount();
             uint late = Module1.WaitForTimestamp(&timing, 1, 2);
@@ -54,8 +54,8 @@ namespace Camera.Tests
             var timing = default(Timing);
             Module1.ConstructTiming(&timing);
             Module1.ResetTiming(&timing, 2);
-            Module1.aax(&timing, 0, 1, 40);
-            Module1.aax(&timing, 1, 0, 80);
+            Module1.SetTimestamp(&timing, 0, 1, 40);
+            Module1.SetTimestamp(&timing, 1, 0, 80);
             string file = Path.Combine(Helpers.NewFolder(), "timing.xml");
             Module1.SaveTiming(&timing, Helpers.Ansi(file));
             Module1.DestroyTiming(&timing);
@@ -98,7 +98,7 @@ namespace Camera.Tests
             PlaybackRecordSupport.BeginAnalyis();
             var timing = default(Timing);
             Module1.ConstructTiming(&timing);
-            Module1.aax(&timing, 1, 1, 120);
+            Module1.SetTimestamp(&timing, 1, 1, 120);
             var e = default(SampleEventArgsIntern);
             Module1.ConstructSampleEventArgs(&e);
 
