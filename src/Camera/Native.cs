@@ -17,7 +17,7 @@ namespace Data
         [FieldOffset(12)]
         public int mHeight;
 
-        public byte* GetRow1(int row)
+        public byte* GetRow(int row)
         {
             fixed (Bitmap* self = &this)
                 return (byte*)Module1.GetLine(self, row);

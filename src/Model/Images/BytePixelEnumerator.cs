@@ -16,7 +16,7 @@ internal class BytePixelEnumerator : IPixelEnumerator
 	{
 		if (row >= 0)
 			if (row < mImage.mHeight) {
-				mRow = mImage.GetRow1(row);
+				mRow = mImage.GetRow(row);
 				mByte0 = mRow + Math.Max(0, Math.Min(left, mImage.mWidth - 1));
 				mByte1 = mRow + Math.Max(0, Math.Min(right, mImage.mWidth - 1));
 				mByte = mByte0;
