@@ -100,12 +100,10 @@ namespace Imaging.Model.Analysis
 				double current;
 				if (step <= baselineSteps)
 				{
-					double newBaseline = baseline + backendResult;
-					baseline = newBaseline;
-					double newBaselineMean = newBaseline / step;
-					current = newBaselineMean;
+					baseline += backendResult;
+					current = baseline / step;
 					if (step == baselineSteps)
-						baseline = newBaselineMean;
+						baseline = current;
 				}
 				else
 					current = baseline;
@@ -146,9 +144,7 @@ namespace Imaging.Model.Analysis
 		{
 			get
 			{
-				double backendResult = backend.Result;
-				double actualResult = Math.Round(backendResult * scale) / scale;
-				return actualResult;
+				return Math.Round(backend.Result * scale) / scale;
 			}
 		}
 

@@ -176,21 +176,16 @@ namespace Imaging.Model.Analysis
 				new Dictionary<IRegionOfInterest, IAnalyser>();
 			foreach (IRegionOfInterest roi in regions)
 			{
-				int[] realArguments = arguments;
-				IAnalyser analyser = function.CreateAnalyser(realArguments);
+				IAnalyser analyser = function.CreateAnalyser(arguments);
 				if (normalizeValues)
 				{
-					int steps = baselineSampleCount;
-					analyser = new BaselineFilter(analyser, steps);
+					analyser = new BaselineFilter(analyser, baselineSampleCount);
 				}
 
 				analysers[roi] = PrecisionFilter.Create(analyser, precision);
 			}
 
-			string actualName = name;
-			IImageCompositor imageCompositor = compositor;
-
-			return new AnalysisContext(analysers, imageCompositor, actualName);
+			return new AnalysisContext(analysers, compositor, name);
 		}
 
 		protected virtual void OnPropertyChanged(string propertyName)

@@ -58,10 +58,7 @@ namespace Imaging.Model.Images
         {
             get
             {
-                Int32 e = image2;
-                Int32 s = image1;
-
-                return String.Format("Ratio of {0}/{1}", s, e);
+                return String.Format("Ratio of {0}/{1}", image1, image2);
             }
         }
 

@@ -35,8 +35,6 @@ namespace Imaging.Model.Images
         {
             get
             {
-                Int32 image = this.image;
-
                 return String.Format("Image {0}", image);
             }
         }

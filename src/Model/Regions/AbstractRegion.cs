@@ -191,14 +191,13 @@ namespace Imaging.Model.Regions
 		{
 			string label = string.Format("#{0}", Index + 1);
 			SizeF size = graphics.MeasureString(label, LabelFont);
-			SizeF self = size;
-			PointF location = GetLeftLabelPosition(size, scale);
-			PointF start = GetRightLabelPosition(self, scale);
+			PointF left = GetLeftLabelPosition(size, scale);
+			PointF right = GetRightLabelPosition(size, scale);
 			float canvasWidth = graphics.VisibleClipBounds.Width;
-			if (start.X >= canvasWidth - self.Width && start.X >= 2f)
-				boundsOfLabel = new Rectangle(Point.Round(location), Size.Ceiling(self));
+			if (right.X >= canvasWidth - size.Width && right.X >= 2f)
+				boundsOfLabel = new Rectangle(Point.Round(left), Size.Ceiling(size));
 			else
-				boundsOfLabel = new Rectangle(Point.Round(start), Size.Ceiling(self));
+				boundsOfLabel = new Rectangle(Point.Round(right), Size.Ceiling(size));
 
 			Rectangle background = boundsOfLabel, border = boundsOfLabel;
 			background.X -= 1;
@@ -219,8 +218,7 @@ namespace Imaging.Model.Regions
 			graphics.FillRectangle(highlighted ? ActiveLabelBackground : LabelBackground, background);
 			graphics.DrawString(label, LabelFont, highlighted ? ActiveLabelForeground : LabelForeground, boundsOfLabel, LabelFormat);
 			if (count > 0) {
-				int ym = background.Y - 1;
-				graphics.DrawLine(LabelBorder, background.X + background.Width, background.Y - 1, background.X + background.Width, background.Height + ym);
+				graphics.DrawLine(LabelBorder, background.X + background.Width, background.Y - 1, background.X + background.Width, background.Y + background.Height - 1);
 				Rectangle r = background;
 				r.X += background.Width + 1;
 				r.Width = 4;
@@ -231,10 +229,10 @@ namespace Imaging.Model.Regions
 					}
 			}
 			RectangleF origin = border;
-			origin.X = (float)(origin.X / scale.Width);
-			origin.Y = (float)(origin.Y / scale.Height);
-			origin.Width = (float)(origin.Width / scale.Width);
-			origin.Height = (float)(origin.Height / scale.Height);
+			origin.X /= scale.Width;
+			origin.Y /= scale.Height;
+			origin.Width /= scale.Width;
+			origin.Height /= scale.Height;
 			boundsOfLabel = Rectangle.Round(origin);
 		}
 
@@ -245,10 +243,10 @@ namespace Imaging.Model.Regions
 			if (null != curr) do {
 				foreach (Stripe stripe in curr) {
 					RectangleF shape = RectangleF.FromLTRB(
-						(float) (scale.Width * (float) stripe.Left),
-						(float) (scale.Height * (float) stripe.Top),
-						(float) (scale.Width * (float) stripe.Right),
-						(float) (scale.Height * (float) (stripe.Top + 1)));
+						scale.Width * stripe.Left,
+						scale.Height * stripe.Top,
+						scale.Width * stripe.Right,
+						scale.Height * (stripe.Top + 1));
 					graphics.DrawLine(ShapeBorder, shape.Left, shape.Top, shape.Left, shape.Bottom);
 					graphics.DrawLine(ShapeBorder, shape.Right, shape.Top, shape.Right, shape.Bottom);
 					DrawHorizontalBoundary(graphics, prev, scale.Width, stripe.Left, stripe.Right, shape.Top);
@@ -266,7 +264,7 @@ namespace Imaging.Model.Regions
 			if (null != otherRow) {
 				IEnumerator<Stripe> iter = otherRow.GetEnumerator();
 				bool more = iter.MoveNext();
-				while (true == more && iter.Current.Right < left)
+				while (more && iter.Current.Right < left)
 					more = iter.MoveNext();
 				if (more && iter.Current.Left < left) {
 					left = iter.Current.Right;
@@ -277,16 +275,16 @@ namespace Imaging.Model.Regions
 					while (left < right) {
 						if (iter.Current.Left >= right)
 							break;
-						graphics.DrawLine(ShapeBorder, (float)(left * hScale), y, (float) (iter.Current.Left * hScale), y);
+						graphics.DrawLine(ShapeBorder, left * hScale, y, iter.Current.Left * hScale, y);
 						left = iter.Current.Right;
 						if (!iter.MoveNext())
 							break;
 					}
 				if (left < right)
-					graphics.DrawLine(ShapeBorder, (float)(left * hScale), y, (float)(right * hScale), y);
+					graphics.DrawLine(ShapeBorder, left * hScale, y, right * hScale, y);
 			}
 			else
-				graphics.DrawLine(ShapeBorder, (float)(left * hScale), y, (float)(right * hScale), y);
+				graphics.DrawLine(ShapeBorder, left * hScale, y, right * hScale, y);
 		}
 
 		protected virtual void raise_AssignedSettingsChanged(object sender, ListChangedEventArgs e)

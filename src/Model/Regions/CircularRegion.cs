@@ -107,18 +107,16 @@ namespace Imaging.Model.Regions
 
 		protected override PointF GetLeftLabelPosition(SizeF size, SizeF scale)
 		{
-			PointF pointf = new PointF(
-				(float)(scale.Width * (center.X - radius) - size.Width - 4),
-				(float)(scale.Height * (center.Y) - size.Height));
-			return pointf;
+			return new PointF(
+				scale.Width * (center.X - radius) - size.Width - 4,
+				scale.Height * center.Y - size.Height);
 		}
 
 		protected override PointF GetRightLabelPosition(SizeF size, SizeF scale)
 		{
-			PointF pointf = new PointF(
-				(float)(scale.Width * (center.X + radius) + 4),
-				(float)(scale.Height * (center.Y) - size.Height));
-			return pointf;
+			return new PointF(
+				scale.Width * (center.X + radius) + 4,
+				scale.Height * center.Y - size.Height);
 		}
 
 		private Point center;

@@ -74,11 +74,9 @@ namespace Imaging.Model.Regions
 				maxY = Math.Max(maxY, vertex.Y);
 			}
 
-			Rectangle bounds = Rectangle.FromLTRB(leftBorder.X, minY, rightBorder.X, maxY);
-
 			this.leftBorder = leftBorder;
 			this.rightBorder = rightBorder;
-			this.bounds = bounds;
+			this.bounds = Rectangle.FromLTRB(leftBorder.X, minY, rightBorder.X, maxY);
 		}
 
 		protected void ResetStripeSets()
@@ -187,18 +185,16 @@ namespace Imaging.Model.Regions
 
 		protected override PointF GetLeftLabelPosition(SizeF size, SizeF scale)
 		{
-			PointF pointf = new PointF(
-				(float)(scale.Width * (leftBorder.X) - size.Width - 4),
-				(float)(scale.Height * (float)leftBorder.Y - size.Height * 0.5f));
-			return pointf;
+			return new PointF(
+				scale.Width * leftBorder.X - size.Width - 4,
+				scale.Height * leftBorder.Y - size.Height * 0.5f);
 		}
 
 		protected override PointF GetRightLabelPosition(SizeF size, SizeF scale)
 		{
-			PointF pointf = new PointF(
-				(float)(scale.Width * (float)rightBorder.X + 4),
-				(float)(scale.Height * (float)rightBorder.Y - size.Height * 0.5f));
-			return pointf;
+			return new PointF(
+				scale.Width * rightBorder.X + 4,
+				scale.Height * rightBorder.Y - size.Height * 0.5f);
 		}
 
 		protected class Edge
@@ -374,9 +370,7 @@ namespace Imaging.Model.Regions
 				{
 					if (edge.x > currentEdge.x)
 					{
-						Edge lastMovedEdge = Edge.Remove(edges, currentEdge);
-						edges = lastMovedEdge;
-						edges = Edge.Insert(lastMovedEdge, currentEdge);
+						edges = Edge.Insert(Edge.Remove(edges, currentEdge), currentEdge);
 					}
 					else
 						edge = currentEdge;

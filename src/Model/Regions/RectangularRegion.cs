@@ -56,19 +56,12 @@ namespace Imaging.Model.Regions
 
         protected override PointF GetLeftLabelPosition(SizeF size, SizeF scale)
         {
-            Single y = bounds.Top;
-            Single temp;
-            Single x = bounds.Left;
-            temp = scale.Width * x;
-            return new PointF(temp - size.Width - 4, scale.Height * y);
+            return new PointF(scale.Width * bounds.Left - size.Width - 4, scale.Height * bounds.Top);
         }
 
         protected override PointF GetRightLabelPosition(SizeF size, SizeF scale)
         {
-            Single y = bounds.Top;
-            Single temp;
-            temp = bounds.Right;
-            return new PointF(scale.Width * temp + 4, scale.Height * y);
+            return new PointF(scale.Width * bounds.Right + 4, scale.Height * bounds.Top);
         }
     }
 }

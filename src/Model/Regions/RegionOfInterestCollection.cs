@@ -55,7 +55,7 @@ namespace Imaging.Model.Regions
 
         protected override void SetItem(Int32 index, IRegionOfInterest roi)
         {
-            if ((object)roi != (object)this[index])
+            if (roi != this[index])
             {
                 if (this.Contains(roi))
                     throw new ArgumentException("Collection already contains this ROI", "roi");
@@ -118,7 +118,7 @@ namespace Imaging.Model.Regions
 
             if (e.PropertyName == "Highlighted")
             {
-                if (roi.Highlighted && ((Object) drawingOrder[drawingOrder.Count - 1]) != (Object) roi)
+                if (roi.Highlighted && drawingOrder[drawingOrder.Count - 1] != roi)
                 {
                     drawingOrder.Remove(roi);
                     drawingOrder.Add(roi);

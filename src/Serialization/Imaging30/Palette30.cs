@@ -96,9 +96,7 @@ namespace Imaging.Serialization.Imaging30
         {
             get
             {
-                XmlColor[] a = colors;
-
-                return (a == null) ? 0 : a.Length;
+                return (colors == null) ? 0 : colors.Length;
             }
         }
 
