@@ -543,11 +543,7 @@ internal unsafe partial class Module1
 
     internal static unsafe int Pixmap(Bitmap* a)
     {
-        uint u, s;
-        var t = (uint)*(ushort*)((byte*)a + 18);
-        s = (uint)*(int*)((byte*)a + 12);
-        u = (uint)*(int*)((byte*)a + 8);
-        return Pixmap(a, (int)u, (int)s, (int)t);
+        return Pixmap(a, *(int*)((byte*)a + 8), *(int*)((byte*)a + 12), *(ushort*)((byte*)a + 18));
     }
 
     internal static unsafe int IsCompatible(Bitmap* a, int width, int height, int depth)
@@ -605,9 +601,8 @@ internal unsafe partial class Module1
         var fileHandleOld = (uint)*(int*)((byte*)a + 4);
         if (0 != fileHandleOld && INVALID_FILE_HANDLE != fileHandleOld)
         {
-            var handle = fileHandleOld;
             *(int*)((byte*)a + 4) = 0;
-            CloseHandle((void*)handle);
+            CloseHandle((void*)fileHandleOld);
         }
         fileHandle = CreateFileA(filename, (uint)accessMode, (uint)shareMode, null, OPEN_EXISTING, FILE_ATTRIBUTE_NORMAL, null);
         *(int*)((byte*)a + 4) = (int)fileHandle;
@@ -629,9 +624,8 @@ internal unsafe partial class Module1
         var fileHandleOld = (uint)*(int*)((byte*)a + 4);
         if (0 != fileHandleOld && INVALID_FILE_HANDLE != fileHandleOld)
         {
-            var handle = fileHandleOld;
             *(int*)((byte*)a + 4) = 0;
-            CloseHandle((void*)handle);
+            CloseHandle((void*)fileHandleOld);
         }
         fileHandle = CreateFileA(filename, (uint)accessMode, (uint)shareMode, null, CREATE_ALWAYS, FILE_ATTRIBUTE_NORMAL, null);
         *(int*)((byte*)a + 4) = (int)fileHandle;
@@ -652,9 +646,8 @@ internal unsafe partial class Module1
         var fileHandleOld = (uint)*(int*)((byte*)a + 4);
         if (0 != fileHandleOld && INVALID_FILE_HANDLE != fileHandleOld)
         {
-            var handle = fileHandleOld;
             *(int*)((byte*)a + 4) = 0;
-            CloseHandle((void*)handle);
+            CloseHandle((void*)fileHandleOld);
         }
     }
 
@@ -978,16 +971,7 @@ internal unsafe partial class Module1
             }
             _X = _X * _X;
         }
-        double result;
-        if (_Y < 0)
-        {
-            result = 1.0 / t;
-        }
-        else
-        {
-            result = t;
-        }
-        return result;
+        return _Y < 0 ? 1.0 / t : t;
     }
 
     internal static unsafe void FreePtr(sbyte** ptr)
@@ -995,36 +979,21 @@ internal unsafe partial class Module1
         var s = (uint)*(int*)ptr;
         if (0 != s)
         {
-            var t = s;
             *(int*)ptr = 0;
-            free((void*)t);
+            free((void*)s);
         }
     }
 
     internal static unsafe int Clamp(int* v, int* l, int* h)
     {
         var t = *v;
-        int s, r;
         var low = *l;
         if (t >= low)
         {
-            r = *h;
-            int limited;
-            if (t <= r)
-            {
-                limited = t;
-            }
-            else
-            {
-                limited = r;
-            }
-            s = limited;
+            var high = *h;
+            return t <= high ? t : high;
         }
-        else
-        {
-            s = low;
-        }
-        return s;
+        return low;
     }
 
     internal static unsafe void ConvertTo8Bit(Bitmap* dst, Bitmap* src, int* lut)
@@ -1170,18 +1139,6 @@ internal unsafe partial class Module1
 
     internal static unsafe int Min(int* a, int* b)
     {
-        int second;
-        var s = *a;
-        second = *b;
-        int t;
-        if (s < second)
-        {
-            t = s;
-        }
-        else
-        {
-            t = second;
-        }
-        return t;
+        return *a < *b ? *a : *b;
     }
 }
