@@ -76,6 +76,7 @@ namespace Camera.Tests
             Assert.True(region.Contains(new Point(8, 5)) && region.Contains(new Point(10, 10)));
             Assert.False(region.Contains(new Point(11, 11)));
             Assert.True(Cover(region).Count > 20);
+            Assert.Equal(8, Cover(new CircularRegion(new Point(17, 8), 3)).Count);
 
             var changes = Changes(region);
             region.Offset(new Point(-2, 0));

@@ -16,8 +16,8 @@ internal class UShortPixelEnumerator : IPixelEnumerator
 		if (row >= 0)
 			if (row < mImage.mHeight) {
 				mRow = (ushort*) mImage.GetRow(row);
-				mByte0 = mRow + Math.Max(0, Math.Min(left, mImage.mWidth - 1));
-				mByte1 = mRow + Math.Max(0, Math.Min(right, mImage.mWidth - 1));
+				mByte0 = mRow + Math.Max(0, Math.Min(left, mImage.mWidth));
+				mByte1 = mRow + Math.Max(-1, Math.Min(right, mImage.mWidth - 1));
 				mByte = mByte0;
 			}
 			else {
